@@ -1,0 +1,38 @@
+using System;
+using Win32API;
+using Xunit;
+
+public class CWin32Tests {
+    readonly CWin32 k = new();
+    readonly string name = Guid.NewGuid().ToString();
+
+    [Fact]
+    public void NamedEventSignalsThroughAnotherHandle() {
+        IntPtr created = k.win32CreateEvent(IntPtr.Zero, false, false, name), opened = k.win32OpenEvent(0, false, name);
+        Assert.True(k.win32SetEvent(created));
+        Assert.Equal(0u, k.win32WaitForSingleObject(opened, -1));
+        Assert.Equal(0x102u, k.win32WaitForSingleObject(opened, 50));
+        Assert.True(k.win32CloseHandle(created) && k.win32CloseHandle(opened));
+    }
+
+    [Fact]
+    public void ManualResetEventStaysSignalledUntilReset() {
+        IntPtr e = k.win32CreateEvent(IntPtr.Zero, true, true, null);
+        Assert.Equal(0u, k.win32WaitForSingleObject(e, 0) + k.win32WaitForSingleObject(e, 0));
+        k.win32ResetEvent(e);
+        Assert.Equal(0x102u, k.win32WaitForSingleObject(e, 0));
+        k.win32CloseHandle(e);
+    }
+
+    [Fact]
+    public void LastErrorTellsWhatTheCallDid() {
+        IntPtr first = k.win32CreateEvent(IntPtr.Zero, false, false, name), second = k.win32CreateEvent(IntPtr.Zero, false, false, name);
+        Assert.Equal(183u, k.win32GetLastError());
+        k.win32CloseHandle(first);
+        k.win32CloseHandle(second);
+        Assert.Equal(IntPtr.Zero, k.win32OpenEvent(0, false, name));
+        Assert.Equal(2u, k.win32GetLastError());
+        Assert.Equal(0xFFFFFFFFu, k.win32WaitForSingleObject(IntPtr.Zero, 0));
+        Assert.Equal(6u, k.win32GetLastError());
+    }
+}
