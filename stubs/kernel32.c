@@ -8,8 +8,10 @@
 #include <stdlib.h>
 #include <sys/file.h>
 #include <sys/mman.h>
+#include <sys/stat.h>
 #include <unistd.h>
 
+#define GRANULARITY 65536
 typedef struct { pthread_mutex_t lock; pthread_cond_t changed; int manual, state; } Event;
 typedef struct { int fd; Event *event; char name[256]; } Handle;
 static __thread unsigned lastError;
@@ -102,4 +104,30 @@ int CloseHandle(Handle *h) {
     close(h->fd);
     free(h);
     return 1;
+}
+
+void *CreateFileMapping(void *file, void *attributes, unsigned protect, unsigned high, unsigned low, const char *name) {
+    off_t size = (off_t)high << 32 | low;
+    if (file != (void *)-1 || !size) return lastError = size ? 6 : 87, NULL;
+    return object(name, size, 0, 0, 0);
+}
+
+/* A view follows one unused granule that holds its length, for UnmapViewOfFile. */
+void *MapViewOfFile(Handle *h, unsigned access, unsigned high, unsigned low, unsigned count) {
+    struct stat s;
+    off_t offset = (off_t)high << 32 | low, length;
+    fstat(h->fd, &s);
+    length = count ? count : s.st_size - offset;
+    char *base = MAP_FAILED;
+    if (offset % GRANULARITY == 0 && length > 0 && offset + length <= s.st_size)
+        base = mmap(NULL, GRANULARITY + length, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
+    if (base == MAP_FAILED || mmap(base + GRANULARITY, length, access & 2 ? PROT_READ | PROT_WRITE : PROT_READ,
+                                   MAP_SHARED | MAP_FIXED, h->fd, offset) == MAP_FAILED)
+        return lastError = 87, NULL;
+    *(off_t *)base = length;
+    return base + GRANULARITY;
+}
+
+int UnmapViewOfFile(char *view) {
+    return !munmap(view - GRANULARITY, GRANULARITY + *(off_t *)(view - GRANULARITY));
 }
