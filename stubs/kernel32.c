@@ -2,6 +2,7 @@
    live in POSIX shared memory. A handle holds a shared flock on its object, which ends with its process;
    a name that no handle holds is free. */
 #define _GNU_SOURCE
+#include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -14,9 +15,8 @@
 #define GRANULARITY 65536
 typedef struct { pthread_mutex_t lock; pthread_cond_t changed; int manual, state; } Event;
 typedef struct { int fd; Event *event; char name[256]; } Handle;
-static __thread unsigned lastError;
 
-unsigned GetLastError(void) { return lastError; }
+unsigned GetLastError(void) { return errno; }
 
 static int lockAll(void) {
     int all = shm_open("/k32", O_RDWR | O_CREAT, 0666);
@@ -32,13 +32,11 @@ static Handle *object(const char *name, off_t size, int event, int manual, int s
     h->fd = name ? shm_open(h->name, O_RDWR | (size ? O_CREAT : 0), 0666) : memfd_create("k32", 0);
     fresh = h->fd >= 0 && flock(h->fd, LOCK_EX | LOCK_NB) == 0;
     if (h->fd < 0 || (!size && fresh)) {
-        lastError = 2;
         close(h->fd);
         free(h);
         close(all);
-        return NULL;
+        return errno = 2, NULL;
     }
-    lastError = size && !fresh ? 183 : 0;
     if (fresh) {
         ftruncate(h->fd, 0);
         ftruncate(h->fd, size);
@@ -58,6 +56,7 @@ static Handle *object(const char *name, off_t size, int event, int manual, int s
     }
     flock(h->fd, LOCK_SH);
     close(all);
+    errno = size && !fresh ? 183 : 0;
     return h;
 }
 
@@ -79,7 +78,7 @@ int SetEvent(Handle *h) { return put(h, 1); }
 int ResetEvent(Handle *h) { return put(h, 0); }
 
 unsigned WaitForSingleObject(Handle *h, int ms) {
-    if (!h) return lastError = 6, 0xFFFFFFFF;
+    if (!h) return errno = 6, 0xFFFFFFFF;
     Event *e = h->event;
     struct timespec until;
     clock_gettime(CLOCK_REALTIME, &until);
@@ -96,7 +95,7 @@ unsigned WaitForSingleObject(Handle *h, int ms) {
 }
 
 int CloseHandle(Handle *h) {
-    if (!h) return lastError = 6, 0;
+    if (!h) return errno = 6, 0;
     int all = lockAll();
     if (*h->name && flock(h->fd, LOCK_EX | LOCK_NB) == 0) shm_unlink(h->name);
     close(all);
@@ -108,7 +107,7 @@ int CloseHandle(Handle *h) {
 
 void *CreateFileMapping(void *file, void *attributes, unsigned protect, unsigned high, unsigned low, const char *name) {
     off_t size = (off_t)high << 32 | low;
-    if (file != (void *)-1 || !size) return lastError = size ? 6 : 87, NULL;
+    if (file != (void *)-1 || !size) return errno = size ? 6 : 87, NULL;
     return object(name, size, 0, 0, 0);
 }
 
@@ -123,7 +122,7 @@ void *MapViewOfFile(Handle *h, unsigned access, unsigned high, unsigned low, uns
         base = mmap(NULL, GRANULARITY + length, PROT_READ | PROT_WRITE, MAP_PRIVATE | MAP_ANONYMOUS, -1, 0);
     if (base == MAP_FAILED || mmap(base + GRANULARITY, length, access & 2 ? PROT_READ | PROT_WRITE : PROT_READ,
                                    MAP_SHARED | MAP_FIXED, h->fd, offset) == MAP_FAILED)
-        return lastError = 87, NULL;
+        return errno = 87, NULL;
     *(off_t *)base = length;
     return base + GRANULARITY;
 }
