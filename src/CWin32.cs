@@ -9,32 +9,32 @@ namespace Win32API {
         [DllImport("Kernel32.dll", EntryPoint = "ResetEvent", CharSet = CharSet.Auto)]
         private static extern bool ResetEvent(IntPtr hEvent);
 
-        [DllImport("Kernel32.dll", EntryPoint = "OpenEvent", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", EntryPoint = "OpenEvent", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr OpenEvent(UInt32 dwDesiredAccess, bool bInheritHandle, string lpName);
 
         [DllImport("Kernel32.dll", EntryPoint = "GetLastError", CharSet = CharSet.Auto)]
         private static extern UInt32 GetLastError();
 
-        [DllImport("Kernel32.dll", EntryPoint = "CreateEvent", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", EntryPoint = "CreateEvent", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
 
-        [DllImport("Kernel32.dll", EntryPoint = "CloseHandle", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", EntryPoint = "CloseHandle", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool CloseHandle(IntPtr hObject);
 
         /// <summary>
         /// No CharSet is set here, so the mapping name is marshalled as ANSI text, unlike the other
         /// imports.
         /// </summary>
-        [DllImport("Kernel32", EntryPoint = "CreateFileMapping")]
+        [DllImport("Kernel32", EntryPoint = "CreateFileMapping", SetLastError = true)]
         private static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr pAttributes, UInt32 flProtec, UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, String pName);
 
-        [DllImport("Kernel32.dll", EntryPoint = "MapViewOfFile", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", EntryPoint = "MapViewOfFile", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, UInt32 dwDesiredAccess, UInt32 dwFileOffsetHigh, UInt32 dwFileOffsetLow, UInt32 dwNumberOfBytesToMap);
 
         [DllImport("Kernel32.dll", EntryPoint = "UnmapViewOfFile", CharSet = CharSet.Auto)]
         private static extern bool UnmapViewOfFile(IntPtr lpBaseAddress);
 
-        [DllImport("Kernel32.dll", EntryPoint = "WaitForSingleObject", CharSet = CharSet.Auto)]
+        [DllImport("Kernel32.dll", EntryPoint = "WaitForSingleObject", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern UInt32 WaitForSingleObject(IntPtr hHandle, Int32 dwMilliseconds);
 
         public bool win32SetEvent(IntPtr hEvent) {
@@ -50,7 +50,7 @@ namespace Win32API {
         }
 
         public UInt32 win32GetLastError() {
-            return GetLastError();
+            return (UInt32)Marshal.GetLastWin32Error();
         }
 
         /// <summary>
