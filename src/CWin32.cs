@@ -26,7 +26,7 @@ namespace Win32API {
         /// imports.
         /// </summary>
         [DllImport("Kernel32", EntryPoint = "CreateFileMapping", SetLastError = true)]
-        private static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr pAttributes, UInt32 flProtec, UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, String pName);
+        private static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr pAttributes, UInt32 flProtect, UInt32 dwMaximumSizeHigh, UInt32 dwMaximumSizeLow, String pName);
 
         [DllImport("Kernel32.dll", EntryPoint = "MapViewOfFile", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject, UInt32 dwDesiredAccess, UInt32 dwFileOffsetHigh, UInt32 dwFileOffsetLow, UInt32 dwNumberOfBytesToMap);
